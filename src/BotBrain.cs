@@ -574,7 +574,7 @@ namespace RoundsBots
 
             float aliveSeconds = Time.time - aliveSince;
             // Invariant formatting keeps decimal points the same under any culture.
-            return FormattableString.Invariant(
+            return string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"RESULT died bot={playerId} variant={Variant} experiment={Plugin.Experiment.Value} match={DamageTracker.MatchIndex} map={NavMap.CurrentMapName()} " +
                 $"t={Time.time:F0} cause={cause} killer={killer} weapon={weapon} life={aliveSeconds:F1} stuck2s={stuck} pos=({at.x:F1},{at.y:F1})");
         }

@@ -19,7 +19,7 @@ namespace RoundsBots
 
         private static void Build(GameObject menu)
         {
-            MenuHandler.CreateText("<b>BotsAI " + Plugin.Version, menu, out TextMeshProUGUI _, 70);
+            MenuHandler.CreateText("<b>BotsAI " + Plugin.ModVersion, menu, out TextMeshProUGUI _, 70);
             MenuHandler.CreateText("B add bot, N remove, 1-4 bot color", menu, out _, 30);
             Blank(menu, 40);
 

@@ -87,8 +87,8 @@ internal static class NavMap
         // One failure can yield several edges. The learning is stored even for edges outside the
         // grid, and the live grid is changed only where both ends are inside.
         foreach (var edge in learning.RecordFailure(fromX, fromY, toX, toY))
-            if (IsInside(edge.fx, edge.fy) && IsInside(edge.tx, edge.ty))
-                grid?.SetPenalty(edge.fx, edge.fy, edge.tx, edge.ty, learning.PenaltyOf(edge.fx, edge.fy, edge.tx, edge.ty));
+            if (IsInside(edge.FX, edge.FY) && IsInside(edge.TX, edge.TY))
+                grid?.SetPenalty(edge.FX, edge.FY, edge.TX, edge.TY, learning.PenaltyOf(edge.FX, edge.FY, edge.TX, edge.TY));
 
         BotLog.Write($"LEARN fail {move} ({fromX},{fromY})->({toX},{toY}) penalty={learning.PenaltyOf(fromX, fromY, toX, toY):0.#} edges={learning.Count}");
     }
@@ -109,8 +109,8 @@ internal static class NavMap
     {
         var learning = LearningForCurrentMap();
         foreach (var edge in learning.RecordTimeout(fromX, fromY, toX, toY))
-            if (IsInside(edge.fx, edge.fy) && IsInside(edge.tx, edge.ty))
-                grid?.SetPenalty(edge.fx, edge.fy, edge.tx, edge.ty, learning.PenaltyOf(edge.fx, edge.fy, edge.tx, edge.ty));
+            if (IsInside(edge.FX, edge.FY) && IsInside(edge.TX, edge.TY))
+                grid?.SetPenalty(edge.FX, edge.FY, edge.TX, edge.TY, learning.PenaltyOf(edge.FX, edge.FY, edge.TX, edge.TY));
 
         BotLog.Write($"LEARN timeout {move} ({fromX},{fromY})->({toX},{toY}) penalty={learning.PenaltyOf(fromX, fromY, toX, toY):0.#}");
     }

@@ -1,12 +1,13 @@
 namespace RoundsBots.Logic
 {
     /// <summary>
-    /// One grid cell on a route together with the move that leaves it.
+    /// One grid cell on a route together with the move that enters it.
     /// </summary>
     public readonly struct NavStep
     {
         /// <summary>
-        /// Move is the move out of this cell, not the one that entered it.
+        /// Move is the move into this cell from the one before it, the start cell for a route's
+        /// first step.
         /// </summary>
         public NavStep(int x, int y, NavMove move)
         {

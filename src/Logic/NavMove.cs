@@ -1,0 +1,15 @@
+namespace RoundsBots.Logic
+{
+    /// <summary>
+    /// The move that takes a bot into a route cell.
+    /// </summary>
+    public enum NavMove
+    {
+        None,
+        Jump,
+        Fall,
+        Climb,
+        Bounce,
+        Break
+    }
+}
