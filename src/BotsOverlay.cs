@@ -19,6 +19,11 @@ namespace RoundsBots
 		// The lobby is looked up with FindObjectOfType once per interval, not every frame.
 		private void Update()
 		{
+			// Offline, B in the local lobby has the game's assigner create an AI player; SetAI makes
+			// it a bot. Keys are ignored while input is locked or the console is taking text.
+			if (localLobby && Input.GetKeyDown(KeyCode.B) && !GameManager.lockInput && !DevConsole.isTyping)
+				PlayerAssigner.instance.StartCoroutine(PlayerAssigner.instance.CreatePlayer(null, true));
+
 			if (Time.unscaledTime < nextLobbyCheckAt)
 				return;
 

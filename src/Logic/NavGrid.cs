@@ -187,7 +187,8 @@ namespace RoundsBots.Logic
             return false;
         }
 
-        /// <summary>What a move costs on top of the cells it covers across and up or down.</summary>
+        /// <summary>What a move costs on top of the cells it covers across and up or down; a jump
+        /// pays again for each column past the first, so a short hop and a walk beat a long leap.</summary>
         private static float MoveCost(NavMove move) => move switch
         {
             NavMove.Jump => 2f,
@@ -272,7 +273,8 @@ namespace RoundsBots.Logic
         {
             var found = new List<(int to, NavMove move, float cost)>();
             void Add(int tx, int ty, NavMove move)
-                => found.Add((Index(tx, ty), move, MoveCost(move) + Math.Abs(tx - x) + Math.Abs(ty - y)));
+                => found.Add((Index(tx, ty), move, MoveCost(move) + Math.Abs(tx - x) + Math.Abs(ty - y)
+                    + (move == NavMove.Jump ? Math.Abs(tx - x) - 1 : 0)));
 
             for (int side = -1; side <= 1; side += 2)
             {

@@ -1,6 +1,7 @@
 // Stand-in for the game's card pick: CardChoice holds an offer for a picker, calls DoPlayerSelect
-// each frame of the pick, and Pick gives the card to its picker. Cards are GameObjects with
-// CardInfo and the Gun, CharacterStatModifiers and Block values they change.
+// each frame of the pick (a keyboard picker selects with keys), and Pick gives the card to its
+// picker and its card bar. Cards are GameObjects with CardInfo and the Gun, CharacterStatModifiers
+// and Block values they change.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -63,9 +64,16 @@ public class CardChoice : MonoBehaviour
 		if (pickrID != -1 && !isPlaying) DoPlayerSelect();
 	}
 
-	/// <summary>A human's selection comes from its own input, which the host does not give.</summary>
+	/// <summary>A keyboard picker moves the selection with A/D or the arrows and picks with Space.</summary>
 	public void DoPlayerSelect()
 	{
+		Player picker = PlayerManager.instance.players.FirstOrDefault(p => p.playerID == pickrID);
+		if (picker == null || picker.data.input.inputType == GeneralInput.InputType.Controller || spawnedCards.Count == 0) return;
+		if (Input.GetKeyDown(KeyCode.D) || Input.GetKeyDown(KeyCode.RightArrow)) currentlySelectedCard = Mathf.Min(currentlySelectedCard + 1, spawnedCards.Count - 1);
+		if (Input.GetKeyDown(KeyCode.A) || Input.GetKeyDown(KeyCode.LeftArrow)) currentlySelectedCard = Mathf.Max(currentlySelectedCard - 1, 0);
+		if (!Input.GetKeyDown(KeyCode.Space)) return;
+		Pick(spawnedCards[currentlySelectedCard]);
+		pickrID = -1;
 	}
 
 	public void Pick(GameObject pickedCard = null, bool clear = false)
@@ -75,6 +83,7 @@ public class CardChoice : MonoBehaviour
 		if (picker != null && card != null)
 		{
 			picker.data.currentCards.Add(card);
+			CardBarHandler.instance?.AddCard(picker.playerID, card);
 			pickedCard.SetActive(false);
 		}
 		foreach (GameObject other in spawnedCards.Where(c => c != pickedCard)) Destroy(other);
@@ -86,6 +95,27 @@ public class CardChoiceVisuals : MonoBehaviour
 {
 	public void Show(int pickerID = 0, bool animateIn = false)
 	{
+	}
+}
+
+/// <summary>The card bars: one a player, made at its first card, with a child object for each card it picked.</summary>
+public class CardBarHandler : MonoBehaviour
+{
+	public static CardBarHandler instance;
+	private readonly Dictionary<int, CardBar> cardBars = new Dictionary<int, CardBar>();
+
+	private void Awake() => instance = this;
+
+	public CardBar Bar(int playerID) => cardBars.TryGetValue(playerID, out CardBar bar) ? bar : null;
+
+	public void AddCard(int playerID, CardInfo card)
+	{
+		if (!cardBars.TryGetValue(playerID, out CardBar bar))
+		{
+			bar = cardBars[playerID] = new GameObject($"CardBar {playerID}").AddComponent<CardBar>();
+			bar.transform.SetParent(transform);
+		}
+		new GameObject(card.cardName).transform.SetParent(bar.transform);
 	}
 }
 

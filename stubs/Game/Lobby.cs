@@ -115,6 +115,10 @@ public class PlayerAssigner : MonoBehaviour
 		gun.projectiles = new[] { new ProjectilesToSpawn { objectToSpawn = bulletPrefab } };
 		gunObject.AddComponent<GunAmmo>();
 		data.weaponHandler.gun = gun;
+		var nameTag = new GameObject("Name");
+		nameTag.transform.SetParent(go.transform);
+		nameTag.AddComponent<TMPro.TextMeshProUGUI>().text = owner.NickName;
+		nameTag.AddComponent<PlayerName>();
 
 		PlayerManager.instance.players.Add(player);
 		return player;

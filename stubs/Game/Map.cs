@@ -1,7 +1,9 @@
 // Stand-in for the game's map types: MapManager with the loaded MapWrapper, the Map object under
 // which the scene's walls, destructible boxes (Damagable), movable boxes and saws hang, and the
 // spawn points.
+using System.Collections;
 using System.Linq;
+using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -17,6 +19,15 @@ public class MapManager : MonoBehaviour
 
 	public void ReportMapLoaded(int levelID)
 	{
+	}
+
+	/// <summary>Loads the level on this client and reports it; online, waits until the other clients
+	/// have reported it too.</summary>
+	public IEnumerator LoadLevel(int levelID)
+	{
+		currentLevelID = levelID;
+		ReportMapLoaded(levelID);
+		while (!PhotonNetwork.OfflineMode && otherPlayersMostRecentlyLoadedLevel != levelID) yield return null;
 	}
 
 	public SpawnPoint[] GetSpawnPoints() => currentMap?.Map == null ? null : currentMap.Map.GetComponentsInChildren<SpawnPoint>();

@@ -12,6 +12,9 @@ public class Player : MonoBehaviour
 	public int playerID;
 	public int teamID;
 	public CharacterData data;
+
+	public void RPCA_SetFace(int eyeID, Vector2 eyeOffset, int mouthID, Vector2 mouthOffset, int detailID, Vector2 detailOffset, int detail2ID, Vector2 detail2Offset) =>
+		GetComponent<CharacterCreatorItemEquipper>().RPCA_SetFace(eyeID, eyeOffset, mouthID, mouthOffset, detailID, detailOffset, detail2ID, detail2Offset);
 }
 
 public class CharacterData : MonoBehaviour

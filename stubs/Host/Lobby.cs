@@ -9,6 +9,7 @@ internal static class Lobby
 {
 	public static void Open()
 	{
+		if (!Photon.Pun.PhotonNetwork.OfflineMode) { OnlineRoom.Open(); return; }
 		foreach (Player player in PlayerManager.instance.players)
 		{
 			player.data.isPlaying = false;
@@ -20,6 +21,7 @@ internal static class Lobby
 
 	public static void Start()
 	{
+		if (!Photon.Pun.PhotonNetwork.OfflineMode) { OnlineRoom.Start(); return; }
 		CharacterSelectionInstance[] slots = UnityEngine.Object.FindObjectsOfType<CharacterSelectionInstance>();
 		foreach (CharacterSelectionInstance slot in slots.Where(s => s.currentPlayer != null && !IsBot(s.currentPlayer)))
 			slot.ReadyUp();

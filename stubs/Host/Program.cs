@@ -91,6 +91,7 @@ internal static class Program
 		game.AddComponent<PlayerAssigner>();
 		game.AddComponent<CharacterCreatorHandler>();
 		new GameObject("CardChoice").AddComponent<CardChoice>();
+		new GameObject("CardBarHandler").AddComponent<CardBarHandler>();
 		new GameObject("CardChoiceVisuals").AddComponent<CardChoiceVisuals>();
 
 		var assemblies = new[] { Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "RoundsBots.dll")) };
@@ -135,7 +136,7 @@ internal static class Program
 		File.WriteAllLines(path, lines);
 	}
 
-	/// <summary>One character a 1x1 cell, the block centred on (0,0).</summary>
+	/// <summary>One character a 1x1 cell, the block centred on (0,0), cells on whole units.</summary>
 	private static void BuildMap(List<string> rows)
 	{
 		var mapObject = new GameObject("Map");
@@ -146,7 +147,7 @@ internal static class Program
 			for (int c = 0; c < rows[r].Length; c++)
 			{
 				char cell = rows[r][c];
-				var at = new Vector2(c - width / 2f + 0.5f, rows.Count / 2f - r - 0.5f);
+				var at = new Vector2(c - width / 2 + 0.5f, rows.Count / 2 - r - 0.5f);
 				if (char.IsDigit(cell))
 				{
 					Spawns[cell - '0'] = at;
@@ -251,7 +252,9 @@ internal static class Program
 				var move = go.AddComponent<MoveTransform>();
 				move.gravity = 0f;
 				move.velocity = new Vector2(Number(words[3]), Number(words[4]));
-				go.AddComponent<ProjectileHit>().ownPlayer = PlayerById(Option(words, "owner"));
+				var shot = go.AddComponent<ProjectileHit>();
+				shot.ownPlayer = PlayerById(Option(words, "owner"));
+				shot.ownWeapon = shot.ownPlayer.data.weaponHandler.gun.gameObject;
 				break;
 			case "move":
 				PlayerById(words[1]).transform.position = new Vector2(Number(words[2]), Number(words[3]));
@@ -261,6 +264,9 @@ internal static class Program
 				break;
 			case "start":
 				Lobby.Start();
+				break;
+			case "popup":
+				OnlineRoom.Popup(string.Join(" ", words.Skip(1)));
 				break;
 			case "menu":
 				Menu(words.Skip(1).ToArray());
@@ -281,13 +287,15 @@ internal static class Program
 		foreach (string part in text.Split('|'))
 		{
 			string[] words = part.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-			var card = new GameObject(words[0]);
+			string name = string.Join(" ", words.TakeWhile(w => !w.Contains('=')));
+			var card = new GameObject(name);
+			card.AddComponent<PhotonView>();
 			var info = card.AddComponent<CardInfo>();
-			info.cardName = words[0].StartsWith("__") ? words[0].Substring(words[0].IndexOf("__", 2) + 2) : words[0];
+			info.cardName = name.StartsWith("__") ? name.Substring(name.IndexOf("__", 2) + 2) : name;
 			Gun gun = null;
 			CharacterStatModifiers stats = null;
 			Block block = null;
-			foreach (string[] pair in words.Skip(1).Select(w => w.Split('=')))
+			foreach (string[] pair in words.SkipWhile(w => !w.Contains('=')).Select(w => w.Split('=')))
 			{
 				string value = pair[1];
 				switch (pair[0])
@@ -348,6 +356,9 @@ internal static class Program
 				$"face={p.GetComponent<CharacterCreatorItemEquipper>().face} cards=[{string.Join(", ", d.currentCards.Select(c => c.cardName))}]");
 		}
 		foreach (string line in Lobby.Describe()) Console.WriteLine(line);
+		foreach (string line in OnlineRoom.Describe()) Console.WriteLine(line);
+		foreach (CardBar bar in UnityEngine.Object.FindObjectsOfType<CardBar>())
+			Console.WriteLine($"{bar.name}: [{string.Join(", ", Enumerable.Range(0, bar.transform.childCount).Select(i => bar.transform.GetChild(i).name))}]");
 		foreach (string text in GUI.Drawn) Console.WriteLine("overlay: " + text.Replace("\n", " | "));
 	}
 }

@@ -52,7 +52,10 @@ namespace UnboundLib.Utils.UI
 			var go = new GameObject(text);
 			go.transform.SetParent(parent.transform);
 			UnityEngine.UI.Slider s = slider = go.AddComponent<UnityEngine.UI.Slider>();
-			s.value = defaultValue;
+			// As a Unity slider does, every value it takes is clamped to the range and, with
+			// wholeNumbers, rounded.
+			float Fit(float v) => wholeNumbers ? Mathf.RoundToInt(Mathf.Clamp(v, minValue, maxValue)) : Mathf.Clamp(v, minValue, maxValue);
+			s.value = Fit(defaultValue);
 			Controls.Add(new MenuControl
 			{
 				Kind = "slider",
@@ -60,8 +63,7 @@ namespace UnboundLib.Utils.UI
 				Shown = () => s.value.ToString(CultureInfo.InvariantCulture),
 				Set = value =>
 				{
-					float v = Mathf.Clamp(float.Parse(value, CultureInfo.InvariantCulture), minValue, maxValue);
-					s.value = wholeNumbers ? Mathf.RoundToInt(v) : v;
+					s.value = Fit(float.Parse(value, CultureInfo.InvariantCulture));
 					onValueChangedAction(s.value);
 				},
 			});
