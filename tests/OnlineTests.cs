@@ -42,14 +42,14 @@ namespace RoundsBots.Tests
         [Fact]
         public void AClientAloneWithBotsStartsWithItsOwnLimit()
         {
-            string output = HostRun.Run("config Online MaxCharactersPerClient 3\n" + Room
-                + "at 2 key B\nat 2.5 key B\nat 3 key B\nat 4 start\nrun 5");
+            string output = HostRun.Run("config Online MaxCharactersPerClient 4\nplayer 0 human\nplayer 1 human\nplayer 2 human\n" + Room
+                + "at 2 key B\nat 2.5 key B\nat 3 start\nrun 4");
 
-            Assert.Contains("Online solo: PlayerCount checks replaced=2, SetCharacter array size patched=1, MaxCharactersPerClient=3", output);
-            Assert.Contains("ONLINE bot added slot=2 color=2", output);
-            Assert.Contains("ONLINE no free slot: 3 characters per PC", output);
-            Assert.Contains("room: starting with 3 characters", output);
-            Assert.Contains("ONLINE bot spawned player=2 team=2", output);
+            Assert.Contains("Online solo: PlayerCount checks replaced=2, SetCharacter array size patched=1, MaxCharactersPerClient=4", output);
+            Assert.Contains("ONLINE bot added slot=3 color=3", output);
+            Assert.Contains("ONLINE no free slot: 4 characters per PC", output);
+            Assert.Contains("room: starting with 4 characters", output);
+            Assert.Contains("ONLINE bot spawned player=3 team=3", output);
         }
 
         [Fact]

@@ -1,8 +1,8 @@
-// Host side of the online lobby: `lobby` opens RWF's private room and this client's human joins it
-// from the keyboard; `start` readies the human, as the user would, and presses the room's Start
-// button; `popup CHOICE | CHOICE` opens RWF's pop-up menu. `show` prints the room's clients with
-// their properties, each character's slot, name, colour, ready flag and card face, and the match's
-// name tags.
+// Host side of the online lobby: `lobby` opens RWF's private room, and the scene's human players
+// (or one human) join it as this client's characters, each with its own device; `start` readies
+// the humans, as the user would, and presses the room's Start button; `popup CHOICE | CHOICE` opens
+// RWF's pop-up menu. `show` prints the room's clients with their properties, each character's slot,
+// name, colour, ready flag and card face, and the match's name tags.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,19 +14,30 @@ using UnityEngine;
 
 internal static class OnlineRoom
 {
-	private static LobbyCharacter human;
+	private static readonly List<LobbyCharacter> Humans = new List<LobbyCharacter>();
 
 	public static void Open()
 	{
 		if (PrivateRoomHandler.instance == null) new GameObject("PrivateRoomHandler").AddComponent<PrivateRoomHandler>();
 		PrivateRoomHandler.instance.Open();
-		human ??= PrivateRoomHandler.instance.Join(new InputDevice("Keyboard"));
+		if (Humans.Count > 0) return;
+		// The room's match spawns the players, so the scene's humans leave the arena for the room.
+		Player[] players = PlayerManager.instance.players.Where(p => !Lobby.IsBot(p)).ToArray();
+		foreach (Player player in players)
+		{
+			PlayerManager.instance.players.Remove(player);
+			UnityEngine.Object.Destroy(player.gameObject);
+		}
+		for (int i = 0; i < Math.Max(1, players.Length); i++)
+		{
+			if (PrivateRoomHandler.instance.Join(new InputDevice("Device " + i)) is LobbyCharacter joined) Humans.Add(joined);
+		}
 	}
 
 	public static void Start()
 	{
 		PrivateRoomHandler room = PrivateRoomHandler.instance;
-		if (human != null) human.ready = true;
+		foreach (LobbyCharacter human in Humans) human.ready = true;
 		if (room == null || !room.GameCanStart)
 		{
 			Console.WriteLine($"room: the game can't start ({room?.Status})");
