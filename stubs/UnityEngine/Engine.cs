@@ -11,7 +11,6 @@ namespace UnityEngine
 		public static float time { get; internal set; }
 		public static float unscaledTime { get; internal set; }
 		public static float deltaTime { get; internal set; }
-		public static int frameCount { get; internal set; }
 	}
 
 	public static class Random
@@ -96,7 +95,6 @@ namespace UnityEngine
 
 	public static class Screen
 	{
-		public static int width => 1920;
 		public static int height => 1080;
 	}
 
@@ -134,7 +132,6 @@ namespace UnityEngine
 	public class GUISkin
 	{
 		public GUIStyle box { get; } = new GUIStyle();
-		public GUIStyle label { get; } = new GUIStyle();
 	}
 
 	public static class GUI

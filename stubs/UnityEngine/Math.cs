@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's math types (Vector2, Vector3, Quaternion, Mathf, Color, Rect): plain
+// Stand-in for UnityEngine's math types (Vector2, Vector3, Mathf, Color, Rect): plain
 // value types with the operations the plug-in uses.
 using System;
 
@@ -28,8 +28,6 @@ namespace UnityEngine
 			}
 		}
 
-		public void Normalize() => this = normalized;
-
 		public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
 		public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
 		public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
@@ -48,8 +46,6 @@ namespace UnityEngine
 			float sign = Math.Sign(from.x * to.y - from.y * to.x);
 			return Angle(from, to) * (sign == 0f ? 1f : sign);
 		}
-		public static Vector2 ClampMagnitude(Vector2 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
-		public static Vector2 Perpendicular(Vector2 v) => new Vector2(-v.y, v.x);
 		public static Vector2 Reflect(Vector2 direction, Vector2 normal) => direction - 2f * Dot(direction, normal) * normal;
 
 		public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
@@ -78,10 +74,8 @@ namespace UnityEngine
 		public Vector3(float x, float y) : this(x, y, 0f) { }
 
 		public static Vector3 zero => new Vector3(0f, 0f, 0f);
-		public static Vector3 one => new Vector3(1f, 1f, 1f);
 		public static Vector3 up => new Vector3(0f, 1f, 0f);
 		public static Vector3 right => new Vector3(1f, 0f, 0f);
-		public static Vector3 forward => new Vector3(0f, 0f, 1f);
 
 		public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
 		public float sqrMagnitude => x * x + y * y + z * z;
@@ -94,7 +88,6 @@ namespace UnityEngine
 			}
 		}
 
-		public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
 		public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
 		public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
 		public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
@@ -111,15 +104,6 @@ namespace UnityEngine
 			$"({x.ToString(format, provider)}, {y.ToString(format, provider)}, {z.ToString(format, provider)})";
 	}
 
-	public struct Quaternion
-	{
-		public float x, y, z, w;
-
-		public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-
-		public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
-	}
-
 	public struct Color
 	{
 		public float r, g, b, a;
@@ -127,7 +111,6 @@ namespace UnityEngine
 		public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
 
 		public static Color white => new Color(1f, 1f, 1f);
-		public static Color black => new Color(0f, 0f, 0f);
 	}
 
 	public struct Rect
@@ -142,8 +125,6 @@ namespace UnityEngine
 		public const float PI = (float)Math.PI;
 		public const float Deg2Rad = PI / 180f;
 		public const float Rad2Deg = 180f / PI;
-		public const float Infinity = float.PositiveInfinity;
-		public const float Epsilon = float.Epsilon;
 
 		public static float Abs(float f) => Math.Abs(f);
 		public static int Abs(int i) => Math.Abs(i);
@@ -155,19 +136,13 @@ namespace UnityEngine
 		public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
 		public static float Clamp01(float v) => Clamp(v, 0f, 1f);
 		public static float Sign(float f) => f >= 0f ? 1f : -1f;
-		public static float Sqrt(float f) => (float)Math.Sqrt(f);
 		public static float Sin(float f) => (float)Math.Sin(f);
 		public static float Cos(float f) => (float)Math.Cos(f);
-		public static float Atan(float f) => (float)Math.Atan(f);
 		public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
 		public static float Floor(float f) => (float)Math.Floor(f);
 		public static float Ceil(float f) => (float)Math.Ceiling(f);
 		public static int FloorToInt(float f) => (int)Math.Floor(f);
-		public static int CeilToInt(float f) => (int)Math.Ceiling(f);
 		public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
-		public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-		public static float MoveTowards(float current, float target, float maxDelta) =>
-			Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
 		public static bool Approximately(float a, float b) =>
 			Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1.1754944E-38f * 8f);
 	}

@@ -39,9 +39,6 @@ namespace UnityEngine
 			return coroutine;
 		}
 
-		public void StopCoroutine(Coroutine coroutine) => coroutines.Remove(coroutine);
-
-		public void StopAllCoroutines() => coroutines.Clear();
 	}
 
 	public sealed class Coroutine : YieldInstruction
@@ -129,7 +126,6 @@ namespace UnityEngine
 			Time.deltaTime = deltaTime;
 			Time.time += deltaTime;
 			Time.unscaledTime += deltaTime;
-			Time.frameCount++;
 			foreach (MonoBehaviour b in Live())
 			{
 				if (!b.isActiveAndEnabled || b.destroyed) continue;

@@ -56,8 +56,6 @@ namespace UnityEngine
 			}
 		}
 
-		public static void DestroyImmediate(Object o) => Destroy(o);
-
 		public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
 		public static Object FindObjectOfType(Type type) => FindObjectsOfType(type).FirstOrDefault();
@@ -96,8 +94,6 @@ namespace UnityEngine
 		public Transform transform { get; }
 		public GameObject gameObject => this;
 		public int layer { get; set; }
-		public string tag { get; set; } = "Untagged";
-		public bool activeSelf => activeSelfValue;
 		public bool activeInHierarchy => activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
 		public void SetActive(bool value)
@@ -135,8 +131,6 @@ namespace UnityEngine
 		public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
 		public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 		public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-		public Component GetComponentInChildren(Type type, bool includeInactive = false) =>
-			GetComponentsInChildren<Component>(includeInactive).FirstOrDefault(type.IsInstanceOfType);
 
 		public T[] GetComponentsInChildren<T>(bool includeInactive = false)
 		{
@@ -164,8 +158,6 @@ namespace UnityEngine
 			}
 			return null;
 		}
-
-		public static GameObject Find(string name) => all.FirstOrDefault(go => go.activeInHierarchy && go.name == name);
 	}
 
 	public class Component : Object
@@ -173,7 +165,6 @@ namespace UnityEngine
 		public GameObject gameObject { get; internal set; }
 		public Transform transform => gameObject.transform;
 		public override string name { get => gameObject.name; set => gameObject.name = value; }
-		public string tag => gameObject.tag;
 
 		public T GetComponent<T>() => gameObject.GetComponent<T>();
 		public Component GetComponent(Type type) => gameObject.GetComponent(type);
@@ -211,16 +202,6 @@ namespace UnityEngine
 		public Transform root => parent == null ? this : parent.root;
 		public int childCount => children.Count;
 		public Transform GetChild(int index) => children[index];
-		public Quaternion rotation { get; set; } = Quaternion.identity;
-		public Vector3 localScale { get; set; } = Vector3.one;
-		public Vector3 up => Vector3.up;
-		public Vector3 right => Vector3.right;
-
-		public Vector3 localPosition
-		{
-			get => localPositionValue;
-			set => localPositionValue = value;
-		}
 
 		public Vector3 position
 		{
@@ -236,7 +217,5 @@ namespace UnityEngine
 			newParent?.children.Add(this);
 			position = world;
 		}
-
-		public Transform Find(string childName) => children.FirstOrDefault(c => c.name == childName);
 	}
 }

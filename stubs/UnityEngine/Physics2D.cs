@@ -64,7 +64,6 @@ namespace UnityEngine
 		public float fraction { get; internal set; }
 		public Collider2D collider { get; internal set; }
 		public Transform transform => collider != null ? collider.transform : null;
-		public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
 
 		public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
 	}
@@ -126,9 +125,6 @@ namespace UnityEngine
 			Array.Copy(hits, results, count);
 			return count;
 		}
-
-		public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask) =>
-			Cast(origin, direction, distance, layerMask).FirstOrDefault();
 
 		public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance, int layerMask) =>
 			Cast(origin, direction, distance, layerMask);
