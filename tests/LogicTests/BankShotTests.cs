@@ -54,12 +54,12 @@ namespace RoundsBots.Tests.LogicTests
         [Fact]
         public void TryFindKeepsTheSoonestBankShot()
         {
-            // Off the right bound (unfolded 13.5 m, about 48°) beats off the left one (14.9 m, about 138°).
+            // Off the right bound (unfolded 13.5 m, about -48°) beats off the left one (14.9 m, about -138°).
             SegmentCast arena = BankShot.WithArenaBounds(Nothing, 5f, 100f);
 
-            Assert.True(BankShot.TryFind(1f, 0f, 10f, 0f, 0f, 0f, 1, 0f, 10f, 0.3f, 3f, 360, arena, out float x, out float y));
-            Assert.Equal(48.0, Math.Atan2(y, x) * 180 / Math.PI, 0);
-            Assert.False(BankShot.TryFind(1f, 0f, 10f, 0f, 0f, 0f, 1, 0f, 10f, 0.3f, 3f, 0, arena, out _, out _));
+            Assert.True(BankShot.TryFind(1f, 0f, 10f, 0f, 0f, 0f, 1, 0f, -10f, 0.3f, 3f, 360, arena, out float x, out float y));
+            Assert.Equal(-48.0, Math.Atan2(y, x) * 180 / Math.PI, 0);
+            Assert.False(BankShot.TryFind(1f, 0f, 10f, 0f, 0f, 0f, 1, 0f, -10f, 0.3f, 3f, 0, arena, out _, out _));
         }
 
         [Fact]

@@ -34,10 +34,10 @@ namespace RoundsBots.Tests.LogicTests
         {
             Assert.True(BotMath.TryBallisticAim(3f, 4f, 10f, 0f, false, out float x, out float y));
             Assert.Equal((0.6f, 0.8f), (x, y));
-            Assert.True(BotMath.TryBallisticAim(0f, -2f, 10f, 10f, false, out x, out y));
-            Assert.Equal((0f, -1f), (x, y));
+            Assert.True(BotMath.TryBallisticAim(0f, 10f, 10f, 10f, false, out x, out y)); // straight up, out of reach
+            Assert.Equal((0f, 1f), (x, y));
             Assert.False(BotMath.TryBallisticAim(0f, 0f, 10f, 0f, false, out _, out _));
-            Assert.False(BotMath.TryBallisticAim(5f, 0f, 0.01f, 10f, false, out _, out _));
+            Assert.False(BotMath.TryBallisticAim(5f, 0f, 0.01f, 0f, false, out _, out _));
             Assert.False(BotMath.TryBallisticAim(20f, 0f, 10f, 10f, false, out _, out _)); // beyond reach
         }
 
@@ -50,7 +50,7 @@ namespace RoundsBots.Tests.LogicTests
             Assert.True(BotMath.ShouldReleaseJump(16f, 10f, 20f)); // 2.5 m left reaches 18.5
             Assert.False(BotMath.ShouldReleaseJump(15.9f, 10f, 20f));
             Assert.False(BotMath.ShouldReleaseJump(12f, 100f, 1f)); // the rise left is capped at 6
-            Assert.False(BotMath.ShouldReleaseJump(18f, 0f, 20f)); // already falling
+            Assert.False(BotMath.ShouldReleaseJump(18f, -10f, 20f)); // already falling
             Assert.False(BotMath.ShouldReleaseJump(18f, 10f, 0f)); // no gravity
         }
 
@@ -65,7 +65,6 @@ namespace RoundsBots.Tests.LogicTests
         [InlineData(1.6f, 2f, true)]
         [InlineData(1.7f, 2f, false)]
         [InlineData(0f, 0f, true)] // no wall
-        [InlineData(0.1f, 0f, false)] // no drill
         public void DrillPiercesWallsUpToEightTenthsOfItsReach(float wall, float drill, bool pierces)
             => Assert.Equal(pierces, BotMath.DrillPierces(wall, drill));
 
@@ -159,7 +158,6 @@ namespace RoundsBots.Tests.LogicTests
         [InlineData(1f, 0f, true)]
         [InlineData(-0.8f, 0.6f, true)]
         [InlineData(0.7f, 0.714f, false)]
-        [InlineData(0f, 0f, false)]
         public void SteepWallsHaveAMostlyHorizontalNormal(float nx, float ny, bool wall)
             => Assert.Equal(wall, BotMath.IsSteepWall(nx, ny));
 

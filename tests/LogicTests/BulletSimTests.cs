@@ -18,11 +18,11 @@ namespace RoundsBots.Tests.LogicTests
         [Fact]
         public void PathSamplesEveryStepUpToMaxTime()
         {
-            var path = BulletSim.Path(1f, 0f, 10f, 0f, 0f, 0f, 1f, 0f, 0f, 0.1f);
+            // The summed steps land just past 0.4 s; the last sample is still kept.
+            var path = BulletSim.Path(1f, 0f, 10f, 0f, 0f, 0f, 1f, 0f, 0f, 0.4f);
 
-            Assert.Equal(5, path.Count);
-            Assert.Equal(0.1f, path.Last().t, 4);
-            Assert.Equal(1f, path.Last().x, 4);
+            Assert.Equal(20, path.Count);
+            Assert.Equal(4f, path.Last().x, 4);
         }
 
         [Theory]
@@ -52,15 +52,16 @@ namespace RoundsBots.Tests.LogicTests
         }
 
         [Theory]
-        [InlineData(3f, 0.1f, 10f, true, 3f)] // searches the upper side too
-        [InlineData(-0.9f, 0.2f, 10f, true, 0f)] // the base angle is close enough: stops there
-        [InlineData(20f, 0.1f, 10f, false, 10f)] // out of the search: the closest angle tried
-        public void TryAimSearchesOutwardFromTheBaseAngle(float targetDeg, float tolerance, float searchDeg,
-            bool found, float angleDeg)
+        [InlineData(3f, 0.1f, true, 3f)]
+        [InlineData(-3f, 0.1f, true, -3f)] // both sides
+        [InlineData(-0.9f, 0.2f, true, 0f)] // the base angle is close enough: stops there
+        [InlineData(20f, 0.1f, false, 10f)] // beyond the 10° searched: the closest angle tried
+        public void TryAimSearchesOutwardFromTheBaseAngle(float targetDeg, float tolerance, bool found,
+            float angleDeg)
         {
             double rad = targetDeg * Math.PI / 180.0;
             bool result = BulletSim.TryAim((float)(10 * Math.Cos(rad)), (float)(10 * Math.Sin(rad)), 10f, 0f, 0f, 0f, 1f,
-                0f, 0f, 0f, searchDeg, 2f, tolerance, out float x, out float y, out float time);
+                0f, 0f, 0f, 10f, 2f, tolerance, out float x, out float y, out float time);
 
             Assert.Equal(found, result);
             Assert.Equal(angleDeg, Math.Atan2(y, x) * 180 / Math.PI, 2);

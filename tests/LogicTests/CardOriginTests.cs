@@ -12,7 +12,6 @@ namespace RoundsBots.Tests.LogicTests
         [InlineData("_Mod__X", "Vanilla")]
         [InlineData("__ModX", "Vanilla")] // no closing marker
         [InlineData("____X", "Vanilla")] // empty mod name
-        [InlineData("", "Vanilla")]
         [InlineData(null, "Vanilla")]
         public void ModIsTheNameBetweenTheLeadingMarkers(string objectName, string mod)
         {

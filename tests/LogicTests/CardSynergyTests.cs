@@ -14,7 +14,7 @@ namespace RoundsBots.Tests.LogicTests
         [InlineData("TREASURE MAP", new[] { "BOUNCY", null, " " }, 0f)] // no partner owned
         [InlineData("SHIELDS UP", new[] { "RADAR SHOT", "TACTICAL RELOAD" }, -100f)] // a clash beats the bonus
         [InlineData("TACTICAL RELOAD", new[] { "shields up" }, -100f)] // clashes both ways
-        [InlineData(" ", new[] { "BOUNCY" }, 0f)]
+        [InlineData(null, new[] { "BOUNCY" }, 0f)]
         [InlineData("TRICKSTER", null, 0f)]
         public void AdjustmentSumsMatchingRowsUnlessTheCardClashes(string candidate, string[] owned, float expected)
             => Assert.Equal(expected, CardSynergy.Adjustment(candidate, owned), 4);

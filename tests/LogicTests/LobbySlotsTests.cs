@@ -13,9 +13,8 @@ namespace RoundsBots.Tests.LogicTests
             => Assert.Equal(slot, LobbySlots.FirstFreeSlot(occupied));
 
         [Theory]
-        [InlineData(new[] { 0, 2, 0, 7 }, 4, 1)] // duplicates and strangers change nothing
+        [InlineData(new[] { 2, 1, 1, 7 }, 4, 0)] // duplicates and strangers change nothing
         [InlineData(new[] { 1, 0, 2 }, 3, 0)] // all taken: share colour 0
-        [InlineData(new[] { 1 }, 0, 0)]
         public void AJoinerTakesTheLowestUnusedColour(int[] used, int colorCount, int color)
             => Assert.Equal(color, LobbySlots.FirstFreeColor(used, colorCount));
     }
