@@ -65,7 +65,6 @@ public class GeneralInput : MonoBehaviour
 	{
 		Keyboard,
 		Controller,
-		Either,
 	}
 
 	public InputType inputType;

@@ -72,8 +72,6 @@ namespace Photon.Pun
 	public enum RpcTarget
 	{
 		All,
-		Others,
-		MasterClient,
 	}
 
 	public static class PhotonNetwork

@@ -74,8 +74,6 @@ namespace UnityEngine
 		public Vector3(float x, float y) : this(x, y, 0f) { }
 
 		public static Vector3 zero => new Vector3(0f, 0f, 0f);
-		public static Vector3 up => new Vector3(0f, 1f, 0f);
-		public static Vector3 right => new Vector3(1f, 0f, 0f);
 
 		public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
 		public float sqrMagnitude => x * x + y * y + z * z;

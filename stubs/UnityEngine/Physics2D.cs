@@ -33,7 +33,6 @@ namespace UnityEngine
 	{
 		Dynamic,
 		Kinematic,
-		Static,
 	}
 
 	public class Rigidbody2D : Component
@@ -52,8 +51,7 @@ namespace UnityEngine
 	public class BoxCollider2D : Collider2D
 	{
 		public Vector2 size { get; set; } = Vector2.one;
-		public Vector2 offset { get; set; }
-		public override Bounds bounds => new Bounds((Vector2)transform.position + offset, size);
+		public override Bounds bounds => new Bounds(transform.position, size);
 	}
 
 	public struct RaycastHit2D
@@ -61,7 +59,6 @@ namespace UnityEngine
 		public Vector2 point { get; internal set; }
 		public Vector2 normal { get; internal set; }
 		public float distance { get; internal set; }
-		public float fraction { get; internal set; }
 		public Collider2D collider { get; internal set; }
 		public Transform transform => collider != null ? collider.transform : null;
 
@@ -112,7 +109,6 @@ namespace UnityEngine
 					point = origin + direction * enter,
 					normal = normal,
 					distance = enter,
-					fraction = distance > 0f ? enter / distance : 0f,
 					collider = c,
 				});
 			}
