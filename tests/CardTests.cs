@@ -32,5 +32,25 @@ namespace RoundsBots.Tests
             Assert.Contains("1: Demonic Pact [Common] mod=Vanilla score=-1.50", humanCards);
             Assert.Contains(">>> PICK picker=0 who=human card=Demonic Pact", humanCards);
         }
+
+        [Fact]
+        public void ATeamOfBotsPicksForEveryMemberWhileATeamWithAHumanWaitsForTheHumansKeys()
+        {
+            string output = HostRun.Run(
+                "player 0 human team 0\nplayer 1 bot team 0\nplayer 2 bot team 1\nplayer 3 bot team 1\n" +
+                "at 1 offer team 1 Big Bullet | Fast Forward\n" +
+                "at 3 offer team 0 Big Bullet | Fast Forward\n" +
+                "at 6 show\n" +
+                "at 6.5 key Space\n" +
+                "run 7\n");
+
+            string waiting = output.Substring(output.IndexOf("show t=6.00"));
+            Assert.Contains("CardBar 2: [Fast Forward]", waiting);
+            Assert.Contains("CardBar 3: [Fast Forward]", waiting);
+            Assert.DoesNotContain("CardBar 0", waiting.Substring(0, waiting.IndexOf("PICK picker=0")));
+            Assert.Single(output.Split('\n'), line => line.StartsWith("[Info   :BotsAI] Bot evaluates"));
+            Assert.Contains("PICK picker=0 who=human card=Big Bullet", output);
+            Assert.Contains("CardBar 1: [Big Bullet]", output.Substring(output.IndexOf("show t=7.00")));
+        }
     }
 }

@@ -26,6 +26,18 @@ namespace RoundsBots.Tests
         }
 
         [Fact]
+        public void TheLobbysBotsStartTheMatchOnTheirSpawns()
+        {
+            string output = HostRun.Run(
+                "map\n####################\n#0.....1......2....#\n####################\nend\n" +
+                "player 0 human\nat 1 lobby\nat 2 key B\nat 3 key B\nat 9 start\nat 9 show\nrun 9.1\n");
+
+            string started = output.Substring(output.IndexOf("lobby: match started with 3 players"));
+            Assert.Contains("player 1 team=1 bot pos=(-2.5,-0.5)", started);
+            Assert.Contains("player 2 team=2 bot pos=(4.5,-0.5)", started);
+        }
+
+        [Fact]
         public void TheOverlayShowsTheOnlineRoomTextAndTheLastMessage()
         {
             string output = HostRun.Run(

@@ -29,6 +29,18 @@ namespace RoundsBots.Tests
         }
 
         [Fact]
+        public void AMatchWithAFriendInTheRoomSpawnsTheBotsWithTheirBrains()
+        {
+            string output = HostRun.Run("config Online MaxCharactersPerClient 3\n" + Room
+                + "peer Mia limit 3\nat 2 key B\nat 2.5 key B\nat 8 start\nrun 8.5");
+
+            Assert.Contains("room: starting with 3 characters", output);
+            Assert.Contains("ONLINE bot spawned player=2 team=2", output);
+            Assert.Contains("Bot brain attached to player 2 (team 2).", output);
+            Assert.Contains("match: player 2 name=Bot 2", output);
+        }
+
+        [Fact]
         public void AFifthBotAndColoursWithoutTeamsAreRefused()
         {
             string output = HostRun.Run("config Online MaxCharactersPerClient 5\ngamemode ffa\n" + Room

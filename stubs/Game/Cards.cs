@@ -1,6 +1,6 @@
 // Stand-in for the game's card pick: CardChoice holds an offer for a picker, calls DoPlayerSelect
 // each frame of the pick (a keyboard picker selects with keys), and Pick gives the card to its
-// picker and its card bar. Cards are GameObjects with CardInfo and the Gun, CharacterStatModifiers
+// picker (each member of a picking team) and its card bar. Cards are GameObjects with CardInfo and the Gun, CharacterStatModifiers
 // and Block values they change.
 using System.Collections.Generic;
 using System.Linq;
@@ -51,10 +51,11 @@ public class CardChoice : MonoBehaviour
 
 	private void Awake() => instance = this;
 
-	/// <summary>Host side: a card choice opens for this picker.</summary>
-	public void Offer(int picker, List<GameObject> cards)
+	/// <summary>Host side: a card choice opens for this picker, a player or (in a team pick) a team.</summary>
+	public void Offer(int picker, List<GameObject> cards, PickerType type)
 	{
 		pickrID = picker;
+		pickerType = type;
 		spawnedCards = cards;
 		currentlySelectedCard = 0;
 	}
@@ -64,11 +65,16 @@ public class CardChoice : MonoBehaviour
 		if (pickrID != -1 && !isPlaying) DoPlayerSelect();
 	}
 
+	/// <summary>The players a pick is for: the picker, or each member of the picking team.</summary>
+	private Player[] Pickers() => pickerType == PickerType.Team
+		? PlayerManager.instance.GetPlayersInTeam(pickrID)
+		: PlayerManager.instance.players.Where(p => p.playerID == pickrID).ToArray();
+
 	/// <summary>A keyboard picker moves the selection with A/D or the arrows and picks with Space.</summary>
 	public void DoPlayerSelect()
 	{
-		Player picker = PlayerManager.instance.players.FirstOrDefault(p => p.playerID == pickrID);
-		if (picker == null || picker.data.input.inputType == GeneralInput.InputType.Controller || spawnedCards.Count == 0) return;
+		Player picker = Pickers().FirstOrDefault(p => p.data.input.inputType != GeneralInput.InputType.Controller);
+		if (picker == null || spawnedCards.Count == 0) return;
 		if (Input.GetKeyDown(KeyCode.D) || Input.GetKeyDown(KeyCode.RightArrow)) currentlySelectedCard = Mathf.Min(currentlySelectedCard + 1, spawnedCards.Count - 1);
 		if (Input.GetKeyDown(KeyCode.A) || Input.GetKeyDown(KeyCode.LeftArrow)) currentlySelectedCard = Mathf.Max(currentlySelectedCard - 1, 0);
 		if (!Input.GetKeyDown(KeyCode.Space)) return;
@@ -78,12 +84,15 @@ public class CardChoice : MonoBehaviour
 
 	public void Pick(GameObject pickedCard = null, bool clear = false)
 	{
-		Player picker = PlayerManager.instance.players.FirstOrDefault(p => p.playerID == pickrID);
+		Player[] pickers = Pickers();
 		CardInfo card = pickedCard != null ? pickedCard.GetComponent<CardInfo>() : null;
-		if (picker != null && card != null)
+		if (pickers.Length > 0 && card != null)
 		{
-			picker.data.currentCards.Add(card);
-			CardBarHandler.instance?.AddCard(picker.playerID, card);
+			foreach (Player picker in pickers)
+			{
+				picker.data.currentCards.Add(card);
+				CardBarHandler.instance?.AddCard(picker.playerID, card);
+			}
 			pickedCard.SetActive(false);
 		}
 		foreach (GameObject other in spawnedCards.Where(c => c != pickedCard)) Destroy(other);

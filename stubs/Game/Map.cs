@@ -22,11 +22,12 @@ public class MapManager : MonoBehaviour
 	}
 
 	/// <summary>Loads the level on this client and reports it; online, waits until the other clients
-	/// have reported it too.</summary>
+	/// have reported it too. The host's peers load it along with this client and report it at once.</summary>
 	public IEnumerator LoadLevel(int levelID)
 	{
 		currentLevelID = levelID;
 		ReportMapLoaded(levelID);
+		if (PhotonNetwork.PlayerListOthers.Length > 0) otherPlayersMostRecentlyLoadedLevel = levelID;
 		while (!PhotonNetwork.OfflineMode && otherPlayersMostRecentlyLoadedLevel != levelID) yield return null;
 	}
 

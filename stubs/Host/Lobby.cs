@@ -1,5 +1,6 @@
 // Host side of the lobby: offline, the game's local character selection (a slot per player);
-// `start` readies the humans, as the user would, and starts the match once every slot is ready.
+// `start` readies the humans, as the user would, and starts the match once every slot is ready,
+// each player on the map's spawn point of its id.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,7 +32,12 @@ internal static class Lobby
 			return;
 		}
 		foreach (CharacterSelectionInstance slot in slots) UnityEngine.Object.Destroy(slot.gameObject);
-		foreach (Player player in PlayerManager.instance.players) player.data.isPlaying = true;
+		foreach (Player player in PlayerManager.instance.players)
+		{
+			player.data.isPlaying = true;
+			SpawnPoint spawn = MapManager.instance.GetSpawnPoints()?.FirstOrDefault(s => s.ID == player.playerID);
+			if (spawn != null) player.transform.position = spawn.transform.position;
+		}
 		Console.WriteLine($"lobby: match started with {PlayerManager.instance.players.Count} players");
 	}
 

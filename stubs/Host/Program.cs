@@ -238,7 +238,8 @@ internal static class Program
 				GameModeManager.TriggerHook(words[1]);
 				break;
 			case "offer":
-				Offer(int.Parse(words[1]), string.Join(" ", words.Skip(2)));
+				bool team = words[1] == "team";
+				Offer(int.Parse(words[team ? 2 : 1]), string.Join(" ", words.Skip(team ? 3 : 2)), team ? PickerType.Team : PickerType.Player);
 				break;
 			case "damage":
 				Player victim = PlayerById(words[1]);
@@ -280,8 +281,8 @@ internal static class Program
 		}
 	}
 
-	/// <summary>offer PICKER CARD [stat=value ...] | CARD ...</summary>
-	private static void Offer(int picker, string text)
+	/// <summary>offer [team] PICKER CARD [stat=value ...] | CARD ...</summary>
+	private static void Offer(int picker, string text, PickerType type)
 	{
 		var cards = new List<GameObject>();
 		foreach (string part in text.Split('|'))
@@ -319,7 +320,7 @@ internal static class Program
 			}
 			cards.Add(card);
 		}
-		CardChoice.instance.Offer(picker, cards);
+		CardChoice.instance.Offer(picker, cards, type);
 	}
 
 	/// <summary>menu prints the controls; menu LABEL VALUE sets the one whose label starts with LABEL.</summary>
