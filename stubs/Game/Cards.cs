@@ -1,7 +1,7 @@
 // Stand-in for the game's card pick: CardChoice holds an offer for a picker, calls DoPlayerSelect
 // each frame of the pick (a keyboard picker selects with keys), and Pick gives the card to its
-// picker (each member of a picking team) and its card bar. Cards are GameObjects with CardInfo and the Gun, CharacterStatModifiers
-// and Block values they change.
+// picker (each member of a picking team) and its card bar. Cards are GameObjects with CardInfo and
+// the Gun, CharacterStatModifiers and Block values they change.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
