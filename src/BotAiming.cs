@@ -507,7 +507,7 @@ namespace RoundsBots
                 // The world force is scaled by gun gravity. It feeds both the lead in TrySolve and
                 // the path offset.
                 bulletBoost = (Vector2)moveTransform.worldForce * gun.gravity;
-                bulletDrag = Mathf.Clamp(gun.drag, 0f, DragSearchDegrees);
+                bulletDrag = Mathf.Max(gun.drag, 0f);
                 bulletDragMinSpeed = gun.dragMinSpeed;
                 bulletSimulationSpeed = gun.projectielSimulatonSpeed;
             }

@@ -485,13 +485,14 @@ namespace RoundsBots
             if (cover.Find(myPosition, target) is Vector2 point)
             {
                 (int horizontal, bool jump) = navigation.MoveTo(myPosition, point - myPosition);
-                return horizontal != 0 || jump || Vector2.Distance(point, myPosition) < 1f
-                    ? (horizontal, jump)
-                    : (0, false);
+                if (horizontal != 0 || jump || Vector2.Distance(point, myPosition) < 1f)
+                {
+                    return (horizontal, jump);
+                }
             }
 
-            // With no cover, the bot moves as if the target were seen, at the 30-unit retreat
-            // distance.
+            // With no cover, or none that navigation reaches, the bot moves as if the target were
+            // seen, at the 30-unit retreat distance.
             return navigation.Decide(myPosition, toTarget, canSee: true, settings.WithPreferredDistance(RetreatDistance));
         }
 

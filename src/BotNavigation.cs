@@ -620,10 +620,11 @@ namespace RoundsBots
                 bounceColumn = grid.FindBounceColumn(sx, sy, next.X, next.Y);
                 bounced = false;
 
-                // Without a usable bounce, replan without bounces.
+                // Without a usable bounce, replan without bounces to the same end cell.
                 if (bounceColumn < 0 || data.block == null || data.block.IsOnCD())
                 {
-                    List<NavStep> withoutBounce = grid.FindPath(sx, sy, tx, ty, false);
+                    NavStep end = steps[steps.Count - 1];
+                    List<NavStep> withoutBounce = grid.FindPath(sx, sy, end.X, end.Y, false);
                     if (withoutBounce.Count == 0)
                     {
                         plannedStep = null;

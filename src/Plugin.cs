@@ -57,11 +57,18 @@ namespace RoundsBots
             {
                 // The compat patches get their own Harmony ids, separate from ModId.
                 HiddenCardsCompat.Apply(new Harmony(ModId + ".compat"));
-                InfoholicCompat.Apply(new Harmony(ModId + ".compat.infoholic"));
             }
             catch (System.Exception e)
             {
                 Log.LogWarning($"Hidden Cards compat failed: {e.Message}");
+            }
+            try
+            {
+                InfoholicCompat.Apply(new Harmony(ModId + ".compat.infoholic"));
+            }
+            catch (System.Exception e)
+            {
+                Log.LogWarning($"Infoholic compat failed: {e.Message}");
             }
             try
             {

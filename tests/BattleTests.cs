@@ -119,6 +119,12 @@ namespace RoundsBots.Tests
             string output = HostRun.Run(Scene(Room("#.........................##...........#", "#...0.....................##......1....#"), "gun 1 reloading 6", 5));
 
             Assert.Matches(@"Bot 1: .* reload=\d\.\d hide=True cover=\(", output);
+
+            // Cover that navigation will not walk to, beside a saw, leaves the bot retreating off the saw.
+            string behind = "#..........................#...........#";
+            output = HostRun.Run(Scene(Room(behind, behind, behind, "#..........0...............#.....S1....#"), "gun 1 reloading 6", 1));
+
+            Assert.Contains("player 1 team=1 bot pos=(16.0,-3.5)", output);
         }
 
         [Fact]
@@ -128,6 +134,19 @@ namespace RoundsBots.Tests
                 "gun 1 reloading 6\nat 1 bullet -10 -3.5 40 0 owner 0", 2));
 
             Assert.Equal(100, Hp(output, 1));
+        }
+
+        [Fact]
+        public void TakesTheWayThroughThePitWhenTheBounceOverItWaitsOnTheBlock()
+        {
+            string pit = "################.......#################";
+            string[] map = Room("#..............................#####...#", "#..............................#.0.#...#", "#.......1......................#####...#")
+                .Take(8).Concat(new[] { pit, pit, pit, "################." + new string('#', 23) }).ToArray();
+
+            string output = HostRun.Run("config Bots Difficulty Hard\n" + Scene(map, "at 0.3 bullet -16 -1.5 40 0 owner 0", 4));
+
+            Assert.Contains("JUMP ok bot=1 move=Jump dx=2 dy=-3", output);
+            Assert.Matches(@"player 1 team=1 bot pos=\(\d", output);
         }
 
         [Fact]
