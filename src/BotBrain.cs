@@ -475,7 +475,7 @@ namespace RoundsBots
                 : settings.WithPreferredDistance(distance);
         }
 
-        // Falls back to the ordinary approach at the retreat distance when there is nowhere to hide.
+        // Falls back to the ordinary approach at the retreat distance when there is no cover it can reach.
         private (int Horizontal, bool Jump) Hide(
             Vector2 myPosition,
             Vector2 toTarget,
