@@ -28,7 +28,7 @@ namespace RoundsBots
         /// </summary>
         private static readonly RaycastHit2D[] BankHits = new RaycastHit2D[8];
 
-        private static readonly SegmentCast WallCast = BankShot.WithArenaBounds(CastWall, 35.56f, 20f);
+        private static readonly SegmentCast WallCast = BankShot.WithArenaBounds(CastWall, BotMath.ArenaHalfWidth, BotMath.ArenaHalfHeight);
 
         private static readonly float[] HomingAngles = { 0f, 25f, -25f, 50f, -50f };
 
@@ -384,7 +384,7 @@ namespace RoundsBots
                 // Maps t to the step that ends at t. For example, t=0.1 gives round(5)-1 = 4, the
                 // fifth point. Times past the end of the path reuse the last point, and t below
                 // 0.01 reuses the first.
-                var index = Mathf.Clamp(Mathf.RoundToInt(t / 0.02f) - 1, 0, path.Count - 1);
+                var index = Mathf.Clamp(Mathf.RoundToInt(t / BulletSim.Step) - 1, 0, path.Count - 1);
                 return new Vector2(path[index].x, path[index].y);
             }
 

@@ -218,16 +218,16 @@ namespace RoundsBots
             // Example: if a 6-unit jump would hit the ceiling but a 3-unit one would not, the bot
             // only taps jump with no hold. If even 3 units would hit, it does not jump at all.
             if (pendingJump
-                && BotMath.JumpWouldHitCeiling(transform.position.y, 6f, MovableJumpDistance))
+                && BotMath.JumpWouldHitCeiling(transform.position.y, BotMath.JumpApexEstimate, BotMath.CeilingMargin))
             {
                 blocked = true;
-                pendingJump = !BotMath.JumpWouldHitCeiling(transform.position.y, 3f, MovableJumpDistance);
+                pendingJump = !BotMath.JumpWouldHitCeiling(transform.position.y, BotMath.ShortJumpApexEstimate, BotMath.CeilingMargin);
             }
 
             // Lets go of a held jump early once the current upward speed would carry the bot into
             // the ceiling.
             if (jumpHoldTimer > 0f && BotMath.ShouldReleaseJump(
-                transform.position.y, lastVerticalSpeed, CeilingGravityEstimate, MovableJumpDistance))
+                transform.position.y, lastVerticalSpeed, CeilingGravityEstimate, BotMath.CeilingMargin))
             {
                 jumpHoldTimer = 0f;
             }
@@ -260,8 +260,8 @@ namespace RoundsBots
         {
             Vector2 position = transform.position;
             // Positions outside this box count as unable to act, like being dead or stunned.
-            return Mathf.Abs(position.x) < 45.56f
-                && Mathf.Abs(position.y) < 30f
+            return Mathf.Abs(position.x) < BotMath.ArenaHalfWidth + ArenaMargin
+                && Mathf.Abs(position.y) < BotMath.ArenaHalfHeight + ArenaMargin
                 && data.isPlaying
                 && !data.dead
                 && !data.isStunned

@@ -414,7 +414,7 @@ internal static class NavMap
     /// <summary>Free distance along one direction, capped at 2.6.</summary>
     private static float FreeDistance(Vector2 from, Vector2 direction, LayerMask mask)
     {
-        const float end = 2.6f;
+        const float end = BotMath.MaxPassageGap;
         float nearest = end;
         // Returns 2.6 when nothing blocking is hit. Triggers and player, projectile and attack
         // colliders do not shorten the distance.

@@ -432,7 +432,7 @@ namespace RoundsBots
             if (bots.SequenceEqual(announcedBots)) return;
 
             announcedBots = bots;
-            PhotonNetwork.LocalPlayer.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { "rbBots", bots } });
+            PhotonNetwork.LocalPlayer.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { BotLook.BotsKey, bots } });
         }
 
         // Grows the creator's face array to the configured limit; new entries

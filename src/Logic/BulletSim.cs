@@ -46,7 +46,7 @@ namespace RoundsBots.Logic
                 // Simulation speed scales flight time per sample while t still advances by Step.
                 // At speed 2 each 0.02 s sample moves the bullet 0.04 s of flight.
                 float step = Step * simulationSpeed;
-                float stepTime = Math.Min(Step, Step) * simulationSpeed;
+                float stepTime = Math.Min(Step, MaxDragStep) * simulationSpeed;
 
                 // Velocity is updated before position, so each step moves with the new velocity.
                 velY -= gravity * step;
