@@ -336,7 +336,7 @@ namespace RoundsBots
         private bool IsSingleTrajectoryClear(Vector2 from, Vector2 direction, float speed, float gravity, float flightTime)
         {
             var mask = PlayerManager.instance.canSeePlayerMask;
-            var metersPerSecond = DrillMeters();
+            var drillMeters = DrillMeters();
             var meters = 0f;
 
             // Dragged or boosted shots never travelled the parabola: walk the sim's own path instead.
@@ -354,9 +354,9 @@ namespace RoundsBots
                     // Metres add up over every blocked segment of the path, so several thin walls
                     // can together exceed the drill budget. With no drill, any wall counts as
                     // infinite thickness.
-                    meters += metersPerSecond > 0f ? WallThickness(previous, point, mask) : float.PositiveInfinity;
+                    meters += drillMeters > 0f ? WallThickness(previous, point, mask) : float.PositiveInfinity;
 
-                    if (!BotMath.DrillPierces(meters, metersPerSecond))
+                    if (!BotMath.DrillPierces(meters, drillMeters))
                     {
                         return false;
                     }

@@ -322,10 +322,10 @@ namespace RoundsBots
                 // Runs after HandleObstacleAhead, so aiming at the navigation break target wins
                 // over the obstacle.
                 if (!(aiming.HasClearShot && !aiming.LastBankShot)
-                    && navigation.BreakTarget is Vector2 shieldTarget
+                    && navigation.BreakTarget is Vector2 breakTarget
                     && reload <= 0f)
                 {
-                    aimDirection = (shieldTarget - myPosition).normalized;
+                    aimDirection = (breakTarget - myPosition).normalized;
                     shooting = true;
                 }
             }

@@ -71,7 +71,7 @@ namespace RoundsBots
         private int gapJumpDirection;
 
         /// <summary>The grid path being followed.</summary>
-        private List<NavStep> LastPath;
+        private List<NavStep> lastPath;
 
         private float attemptStartY;
         private float attemptApexY;
@@ -170,9 +170,9 @@ namespace RoundsBots
 
             voidFallLogged = true;
             string planned = plannedStep.HasValue ? plannedStep.Value.Move.ToString() : "-";
-            bool bounceUp = data.block == null || data.block.IsOnCD();
+            bool blockCd = data.block == null || data.block.IsOnCD();
             BotLog.Write(FormattableString.Invariant(
-                $"VOID_FALL bot={data.player.playerID} blockCD={bounceUp} planned={planned} jumps={data.currentJumps} vy={fallSpeed:F1} move={horizontal} canSee={canSee} dist={toTarget.magnitude:F1} pos=({myPosition.x:F1},{myPosition.y:F1})"));
+                $"VOID_FALL bot={data.player.playerID} blockCD={blockCd} planned={planned} jumps={data.currentJumps} vy={fallSpeed:F1} move={horizontal} canSee={canSee} dist={toTarget.magnitude:F1} pos=({myPosition.x:F1},{myPosition.y:F1})"));
         }
 
         /// <summary>
@@ -466,8 +466,8 @@ namespace RoundsBots
             RaycastHit2D[] hits = Physics2D.RaycastAll(from, Vector2.up, height, mask);
             foreach (RaycastHit2D hit in hits)
             {
-                Transform collider = hit.transform != null ? hit.transform.root : null;
-                if (collider != null && collider.GetComponent<Player>() == null && collider.GetComponent<SpawnedAttack>() == null)
+                Transform root = hit.transform != null ? hit.transform.root : null;
+                if (root != null && root.GetComponent<Player>() == null && root.GetComponent<SpawnedAttack>() == null)
                     return true;
             }
             return false;
@@ -524,8 +524,8 @@ namespace RoundsBots
             string planned = plannedStep.HasValue
                 ? $"{plannedStep.Value.Move}->({plannedStep.Value.X},{plannedStep.Value.Y})"
                 : "-";
-            string path = LastPath == null ? "-"
-                : string.Join(" ", LastPath.Take(5).Select(s => $"{s.Move}({s.X},{s.Y})"));
+            string path = lastPath == null ? "-"
+                : string.Join(" ", lastPath.Take(5).Select(s => $"{s.Move}({s.X},{s.Y})"));
             return $"path={LastPathLength} planned={planned} next=[{path}] grounded={data.isGrounded} wall={data.isWallGrab}";
         }
 
@@ -601,7 +601,7 @@ namespace RoundsBots
                 steps = grid.FindPath(sx, sy, nx, ny, true);
 
             LastPathLength = steps.Count;
-            LastPath = steps;
+            lastPath = steps;
             if (steps.Count == 0)
             {
                 BreakTarget = null;
@@ -634,7 +634,7 @@ namespace RoundsBots
                     }
                     steps = withoutBounce;
                     LastPathLength = steps.Count;
-                    LastPath = steps;
+                    lastPath = steps;
                     next = steps[0];
                 }
             }
@@ -1027,10 +1027,10 @@ namespace RoundsBots
 
             foreach (RaycastHit2D hit in hits)
             {
-                Transform collider = hit.transform != null ? hit.transform.root : null;
-                if (collider == null
-                    || collider.GetComponent<Player>() != null
-                    || collider.GetComponent<SpawnedAttack>() != null)
+                Transform root = hit.transform != null ? hit.transform.root : null;
+                if (root == null
+                    || root.GetComponent<Player>() != null
+                    || root.GetComponent<SpawnedAttack>() != null)
                     continue;
 
                 if (BotMath.IsSteepWall(hit.normal.x, hit.normal.y)) return true;

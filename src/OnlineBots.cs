@@ -295,9 +295,9 @@ namespace RoundsBots
             ReadyField.SetValue(character, true);
             // The copy has the same length as the original; the bot fills the free slot found
             // above, and the original array is not modified.
-            var bigger = (Array)characters.Clone();
-            bigger.SetValue(character, slot);
-            SaveLocalCharacters(bigger);
+            var withBot = (Array)characters.Clone();
+            withBot.SetValue(character, slot);
+            SaveLocalCharacters(withBot);
             BotLog.Write(string.Format("ONLINE bot added slot={0} color={1}", slot, color));
         }
 
@@ -316,8 +316,8 @@ namespace RoundsBots
 
                 // RemovePlayer is a coroutine run on the handler, so the removal finishes over
                 // later frames; the local bookkeeping below is dropped at once.
-                var handing = (IEnumerator)RemovePlayerMethod.Invoke(handler, new[] { character });
-                ((MonoBehaviour)handler).StartCoroutine(handing);
+                var removal = (IEnumerator)RemovePlayerMethod.Invoke(handler, new[] { character });
+                ((MonoBehaviour)handler).StartCoroutine(removal);
                 BotDevices.Remove(device);
                 LocalBots = LocalBots.Where(s => s != slot).ToArray();
                 AddedAt.Remove(slot);

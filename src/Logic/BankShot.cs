@@ -19,7 +19,7 @@ namespace RoundsBots.Logic
 			hitTime = 0f;
 			// The boost is added once at launch. Gravity alone changes velocity afterwards.
 			float x = sx, y = sy, vx = dirX * speed + boostX, vy = dirY * speed + boostY;
-			bool boosted = false;
+			bool bounced = false;
 			for (float t = 0f; t < maxTime; t += StepSeconds)
 			{
 				vy -= gravity * StepSeconds;
@@ -31,14 +31,14 @@ namespace RoundsBots.Logic
 				{
 					// hitTime is the start of the step that reaches the target.
 					hitTime = t;
-					return boosted;
+					return bounced;
 				}
 				if (cast(x, y, nx, ny, out float hx, out float hy, out float wnx, out float wny))
 				{
 					if (bounces <= 0)
 						return false;
 					bounces--;
-					boosted = true;
+					bounced = true;
 					// Reflect off the wall, then continue from just off its surface.
 					float along = vx * wnx + vy * wny;
 					vx -= 2f * along * wnx;

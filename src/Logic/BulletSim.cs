@@ -55,9 +55,9 @@ namespace RoundsBots.Logic
                 {
                     // Share of velocity removed this step, clamped to 0..1. Example: drag 5 × 0.02
                     // removes 10%.
-                    float retained = Math.Max(0f, Math.Min(1f, drag * stepTime));
-                    velX -= velX * retained;
-                    velY -= velY * retained;
+                    float removed = Math.Max(0f, Math.Min(1f, drag * stepTime));
+                    velX -= velX * removed;
+                    velY -= velY * removed;
                 }
 
                 x += velX * step;
@@ -108,19 +108,19 @@ namespace RoundsBots.Logic
                 // from −10 to +10.
                 float tilt = offset % 2 == 0 ? offset / 2 : -(offset + 1) / 2;
                 double rad = (baseAngleDeg + tilt) * Math.PI / 180.0;
-                float dir_x = (float)Math.Cos(rad);
-                float dir_y = (float)Math.Sin(rad);
+                float candidateX = (float)Math.Cos(rad);
+                float candidateY = (float)Math.Sin(rad);
 
                 // Each candidate angle simulates a full path, so cost grows with angles × maxTime
                 // / Step.
-                var path = Path(dir_x, dir_y, speed, gravity, drag, dragMinSpeed,
+                var path = Path(candidateX, candidateY, speed, gravity, drag, dragMinSpeed,
                     simulationSpeed, boostX, boostY, maxTime);
                 var approach = ClosestApproach(path, dx, dy);
                 if (approach.distance < best)
                 {
                     best = approach.distance;
-                    dirX = dir_x;
-                    dirY = dir_y;
+                    dirX = candidateX;
+                    dirY = candidateY;
                     flightTime = approach.t;
                 }
                 // Stops at the first angle within tolerance, which may not be the closest overall.
