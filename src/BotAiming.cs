@@ -129,7 +129,7 @@ namespace RoundsBots
             // Without drag, the check runs until the bullet covers the horizontal gap to the
             // target, capped at MaxFlightTime.
             var closest = UsesDragSim
-                ? BulletSim.ClosestApproach(SimPath(direction, speed, gravity), targetPosition.x - from.x, targetPosition.y - from.y).Item2
+                ? BulletSim.ClosestApproach(SimPath(direction, speed, gravity), targetPosition.x - from.x, targetPosition.y - from.y).t
                 : Mathf.Min(BotMath.FlightTime(targetPosition.x - from.x, direction.x, speed), MaxFlightTime);
             return IsTrajectoryClear(from, direction, speed, gravity, closest);
         }
@@ -225,7 +225,7 @@ namespace RoundsBots
                     from.x, from.y, speed, gravity, bulletBoost.x, bulletBoost.y, gun.reflects,
                     target.x, target.y, BankHitRadius,
                     BankMaxTime, BankSamples, WallCast,
-                    out var dx, out var dy) ? new Vector2(dx, dy) : (Vector2?)null;
+                    out var dx, out var dy) ? new Vector2(dx, dy) : null;
             }
 
             direction = bankDirection ?? Vector2.zero;
@@ -236,7 +236,7 @@ namespace RoundsBots
         private static bool CastWall(float ax, float ay, float bx, float by, out float hitX, out float hitY, out float normalX, out float normalY)
         {
             hitX = hitY = normalX = normalY = 0f;
-            var count = Physics2D.LinecastNonAlloc(new Vector2(ax, ay), new Vector2(bx, by), BankHits, (int)PlayerManager.instance.canSeePlayerMask);
+            var count = Physics2D.LinecastNonAlloc(new Vector2(ax, ay), new Vector2(bx, by), BankHits, PlayerManager.instance.canSeePlayerMask);
 
             var nearest = float.PositiveInfinity;
             for (var i = 0; i < count; i++)
@@ -441,7 +441,7 @@ namespace RoundsBots
         private static float FirstSolidDistance(Vector2 a, Vector2 b, LayerMask mask)
         {
             var nearest = float.PositiveInfinity;
-            foreach (var hit in Physics2D.LinecastAll(a, b, (int)mask))
+            foreach (var hit in Physics2D.LinecastAll(a, b, mask))
             {
                 if (IsSolidHit(hit) && hit.distance < nearest)
                 {
@@ -470,7 +470,7 @@ namespace RoundsBots
         // A player, a spawned attack or a destructible in the way is not cover, so a shot does not get talked out of firing.
         private static bool IsBlocked(Vector2 a, Vector2 b, LayerMask mask)
         {
-            foreach (var hit in Physics2D.LinecastAll(a, b, (int)mask))
+            foreach (var hit in Physics2D.LinecastAll(a, b, mask))
             {
                 if (hit.collider != null && hit.collider.isTrigger)
                 {

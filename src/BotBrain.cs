@@ -499,7 +499,7 @@ namespace RoundsBots
         private void HandleObstacleAhead(Vector2 myPosition, int horizontal, bool canShoot)
         {
             // Probes along the move direction, or along the aim when standing still.
-            Vector2 ahead = horizontal != 0 ? new Vector2(horizontal, 0f) : (Vector2)aimDirection;
+            Vector2 ahead = horizontal != 0 ? new Vector2(horizontal, 0f) : aimDirection;
             ObstacleKind kind = Destructibles.FindAhead(myPosition, ahead, BreakableProbeDistance, out Vector2 hit);
             if (kind == ObstacleKind.None)
             {

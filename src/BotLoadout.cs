@@ -64,8 +64,7 @@ namespace RoundsBots
 
             if (ammo == null || CurrentAmmoField == null || ReloadCounterField == null)
             {
-                // isReloading is already true here, so this always returns 1.
-                return gun.isReloading ? 1f : 0f;
+                return 1f;
             }
 
             // Reload time counts only with an empty magazine. Reloading with ammo left returns 0.

@@ -659,7 +659,7 @@ namespace RoundsBots
                 if (next.Move == NavMove.Climb)
                 {
                     climbColumnX = grid.TryGetClimbWall(sx, sy, next.X, out int wallCell, out climbWallDirection)
-                        ? (float?)NavMap.ToWorld(wallCell, sy).x
+                        ? NavMap.ToWorld(wallCell, sy).x
                         : null;
 
                     horizontal = WallSide(myPosition, horizontal);

@@ -155,7 +155,7 @@ internal sealed class InputRecorder : MonoBehaviour
             F(data.health), F(data.maxHealth), B(data.dead),
             F(input.direction.x), F(input.direction.y),
             F(input.aimDirection.x), F(input.aimDirection.y),
-            B(pressed.Item1), B(input.jumpIsPressed), B(input.shootIsPressed), B(pressed.Item2),
+            B(pressed.jump), B(input.jumpIsPressed), B(input.shootIsPressed), B(pressed.shield),
             B(data.block != null && !data.block.IsOnCD()),
             B(data.isGrounded), B(data.isWallGrab), F(data.sinceGrounded),
             F(toTarget.x), F(toTarget.y), keysHeld, keysDown,

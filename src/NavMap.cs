@@ -478,7 +478,7 @@ internal static class NavMap
         try
         {
             var players = PlayerManager.instance.players;
-            string map = NavMap.CurrentMapName() ?? "unknown";
+            string map = CurrentMapName() ?? "unknown";
             var sb = new StringBuilder();
             sb.AppendLine($"map={map} standable={built.StandableCount} time={Time.time:F1} origin=({OriginX},{OriginY}) cell={CellSize}");
             sb.AppendLine("legend: # solid, _ standable, D destructible, M movable box/ball, S saw/hazard, . air, digit bot, H human");
@@ -494,7 +494,7 @@ internal static class NavMap
                     {
                         if (player == null)
                             continue;
-                        var cell = NavMap.ToCell(player.transform.position);
+                        var cell = ToCell(player.transform.position);
                         if (cell.x == x && cell.y == y)
                             c = player.GetComponent<BotBrain>() != null ? (char)('0' + player.playerID % 10) : 'H';
                     }

@@ -346,7 +346,7 @@ namespace RoundsBots.Logic
         /// counts act as 0.
         /// </summary>
         public static float StuckReverseSeconds(float baseSeconds, int sameSpotCount)
-            => Math.Min(6f, baseSeconds + 1f * Math.Max(0, sameSpotCount));
+            => Math.Min(6f, baseSeconds + Math.Max(0, sameSpotCount));
 
         /// <summary>
         /// True when the bot fell while a jump or fall nav command was active.
@@ -370,6 +370,6 @@ namespace RoundsBots.Logic
                 : gapJumpDirection != 0 && sinceGapJump >= 0f
                     && sinceGapJump < GapJumpTrustSeconds && landingAhead
                     ? gapJumpDirection
-                    : (int?)null;
+                    : null;
     }
 }

@@ -235,13 +235,11 @@ namespace RoundsBots.Logic
         /// </summary>
         public static float OriginAdjustment(CardOrigin origin, string cardName)
         {
-            // TryGet requires an out target, so this local exists only to receive it.
-            CardTraits traits;
             // The && short-circuits, so the table is only consulted for modded cards. A base-game
             // card always scores 0 here, even if it is missing from the table. A modded card that
             // is in the table also scores 0, because its mechanics are scored by Adjustment
             // instead.
-            return origin.IsModded && !TryGet(cardName, out traits)
+            return origin.IsModded && !TryGet(cardName, out _)
                 ? -UnknownModdedPenalty
                 : 0f;
         }
