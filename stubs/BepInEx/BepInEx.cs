@@ -39,20 +39,15 @@ namespace BepInEx
 
 		public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
 		{
-			this.DependencyGUID = DependencyGUID;
-			this.Flags = Flags;
 		}
-
-		public string DependencyGUID { get; }
-		public DependencyFlags Flags { get; }
 	}
 
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 	public sealed class BepInProcess : Attribute
 	{
-		public BepInProcess(string ProcessName) => this.ProcessName = ProcessName;
-
-		public string ProcessName { get; }
+		public BepInProcess(string ProcessName)
+		{
+		}
 	}
 
 	public static class Paths

@@ -260,7 +260,6 @@ public class PlayerManager : MonoBehaviour
 	public struct CanSeeInfo
 	{
 		public bool canSee;
-		public float distance;
 	}
 
 	public static PlayerManager instance;
@@ -276,7 +275,7 @@ public class PlayerManager : MonoBehaviour
 		Vector2 to = player.transform.position;
 		bool blocked = Physics2D.LinecastAll(from, to, canSeePlayerMask)
 			.Any(hit => !hit.collider.isTrigger && hit.transform.root.GetComponent<Player>() == null);
-		return new CanSeeInfo { canSee = !blocked, distance = Vector2.Distance(from, to) };
+		return new CanSeeInfo { canSee = !blocked };
 	}
 }
 
